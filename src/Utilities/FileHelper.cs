@@ -1,0 +1,78 @@
+using System;
+using System.IO;
+
+namespace AppUI.Utilities
+{
+    public static partial class FileHelper
+    {
+        public static void WriteTextToFile(string fullFilePath, string fileContent)
+        {
+            ArgumentNullException.ThrowIfNull(fullFilePath);
+            ArgumentNullException.ThrowIfNull(fileContent);
+
+            // Both path checks run before anything is written, so a rejected path leaves the disk
+            // untouched.
+            if (!VerifyFilePathForSpecialCharacters(fullFilePath))
+            {
+                throw new Exception("File path cannot contains special characters!");
+            }
+
+            if (!VerifyFilePathForSecurity(fullFilePath))
+            {
+                throw new Exception("Cannot write files in system directories!");
+            }
+
+            File.WriteAllText(fullFilePath, fileContent);
+        }
+
+        /// <summary>
+        /// Reads are not path-checked; only the write methods restrict location.
+        /// </summary>
+        public static string ReadTextFromFile(string fullFilePath)
+        {
+            ArgumentNullException.ThrowIfNull(fullFilePath);
+
+            return File.ReadAllText(fullFilePath);
+        }
+
+        public static void CreateNewFileAndWriteTextUsingStream(string fullFilePath, byte[] fileData)
+        {
+            ArgumentNullException.ThrowIfNull(fullFilePath);
+            ArgumentNullException.ThrowIfNull(fileData);
+
+            if (!VerifyFilePathForSpecialCharacters(fullFilePath))
+            {
+                throw new Exception("File path cannot contains special characters!");
+            }
+
+            if (!VerifyFilePathForSecurity(fullFilePath))
+            {
+                throw new Exception("Cannot write files in system directories!");
+            }
+
+            // CreateNew throws IOException if the file already exists, so existing files are never
+            // overwritten here.
+            FileStream fs = new FileStream(fullFilePath, FileMode.CreateNew, FileAccess.Write);
+
+            fs.Write(fileData);
+
+            fs.Close();
+        }
+
+        /// <summary>
+        /// Matches case-insensitively anywhere in the string, so any path containing the Windows or
+        /// Program Files folder path is rejected, wherever it occurs.
+        /// </summary>
+        public static bool VerifyFilePathForSecurity(string filePath)
+        {
+            if (filePath.Contains(Environment.GetFolderPath(Environment.SpecialFolder.Windows), StringComparison.OrdinalIgnoreCase) ||
+                filePath.Contains(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), StringComparison.OrdinalIgnoreCase) ||
+                filePath.Contains(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), StringComparison.OrdinalIgnoreCase))
+            {
+                return false;
+            }
+            
+            return true;
+        }
+    }
+}
