@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text.RegularExpressions;
 
 namespace AppUI.Utilities
 {
@@ -61,18 +62,38 @@ namespace AppUI.Utilities
 
         /// <summary>
         /// Matches case-insensitively anywhere in the string, so any path containing the Windows or
-        /// Program Files folder path is rejected, wherever it occurs.
+        /// Program Files folder path is rejected, wherever it occurs. A folder that the machine lacks
+        /// has an empty path and rejects nothing.
         /// </summary>
         public static bool VerifyFilePathForSecurity(string filePath)
         {
-            if (filePath.Contains(Environment.GetFolderPath(Environment.SpecialFolder.Windows), StringComparison.OrdinalIgnoreCase) ||
-                filePath.Contains(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), StringComparison.OrdinalIgnoreCase) ||
-                filePath.Contains(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), StringComparison.OrdinalIgnoreCase))
+            if (ContainsFolderPath(filePath, Environment.SpecialFolder.Windows) ||
+                ContainsFolderPath(filePath, Environment.SpecialFolder.ProgramFiles) ||
+                ContainsFolderPath(filePath, Environment.SpecialFolder.ProgramFilesX86))
             {
                 return false;
             }
             
             return true;
         }
+
+        private static bool ContainsFolderPath(string filePath, Environment.SpecialFolder folder)
+        {
+            string folderPath = Environment.GetFolderPath(folder);
+
+            return folderPath.Length > 0 && filePath.Contains(folderPath, StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>
+        /// False when the path holds a character that Windows forbids in a path: &lt; &gt; " | ? * or a
+        /// control character. The drive's colon and the separators pass.
+        /// </summary>
+        public static bool VerifyFilePathForSpecialCharacters(string filePath)
+        {
+            return !ForbiddenPathCharactersRegex().IsMatch(filePath);
+        }
+
+        [GeneratedRegex(@"[<>""|?*\x00-\x1F]")]
+        private static partial Regex ForbiddenPathCharactersRegex();
     }
 }
