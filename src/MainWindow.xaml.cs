@@ -32,6 +32,10 @@ namespace AppUI
         {
             InitializeComponent();
             SelectPage(WelcomePage, true);
+            if (IsRunAsAdmin())
+            {
+                ShowInfoBox("noadmin", "Kreator należy uruchomić bez uprawnień administratora, ponieważ certyfikat trafia do magazynu bieżącego użytkownika", false);
+            }
         }
 
         private void WelcomePage_StartButton_Click(object sender, RoutedEventArgs e)

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace AppUI
+{
+    public partial class App : Application
+    {
+    }
+}
