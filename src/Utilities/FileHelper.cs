@@ -53,7 +53,7 @@ namespace AppUI.Utilities
 
             // CreateNew throws IOException if the file already exists, so existing files are never
             // overwritten here.
-            FileStream fs = new FileStream(fullFilePath, FileMode.CreateNew, FileAccess.Write);
+            using FileStream fs = new FileStream(fullFilePath, FileMode.CreateNew, FileAccess.Write);
 
             fs.Write(fileData);
 
