@@ -48,9 +48,9 @@ namespace AppUI
         private void GenerateCsrPage_GenerateButton_Click(object sender, RoutedEventArgs e)
         {
             HideInfoBox();
-            // Only an empty value is rejected here. A value made only of spaces gets through and
-            // is trimmed to an empty common name below.
-            if (string.IsNullOrEmpty(CertCommonName.Text))
+            // An empty value or one made only of spaces is rejected here, so the trimmed common
+            // name below is never empty.
+            if (string.IsNullOrWhiteSpace(CertCommonName.Text))
             {
                 ShowInfoBox("error", "Nie podano Identyfikatora użytkownika RalmeLin Biznes", true);
                 return;
@@ -313,9 +313,7 @@ namespace AppUI
                 if (dialog.ShowDialog() == true)
                 {
                     FileHelper.CreateNewFileAndWriteTextUsingStream(dialog.FileName, certBytes);
-                    // The message shows the suggested default name, which may not be the name the
-                    // user actually chose in the dialog.
-                    ShowInfoBox("info", "Zapisano certyfikat " + defaultFileName, true);
+                    ShowInfoBox("info", "Zapisano certyfikat " + dialog.FileName, true);
                     _pointOfNoReturn = false;
                 }
             }
@@ -434,6 +432,7 @@ namespace AppUI
             if (!_pointOfNoReturn)
             {
                 Application.Current.Shutdown();
+                return;
             }
             SelectPage(CloseConfirmationPage, false);
         }
